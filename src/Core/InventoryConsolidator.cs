@@ -86,7 +86,7 @@ namespace Valheim.ItemInfiniteStack.Core
             return mergeCount;
         }
 
-        public static void ConsolidateActiveInventories(bool showMessage = true)
+        public static void ConsolidateActiveInventories(bool logResults = true)
         {
             int totalMerged = 0;
 
@@ -109,7 +109,7 @@ namespace Valheim.ItemInfiniteStack.Core
                     totalMerged += Consolidate(playerInv);
             }
 
-            if (showMessage && totalMerged > 0 && MessageHud.instance != null)
+            if (logResults && totalMerged > 0 && MessageHud.instance != null)
             {
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, $"Consolidated {totalMerged} duplicate item stack(s).");
             }
