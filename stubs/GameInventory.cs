@@ -80,16 +80,17 @@ public class Inventory
         while (item.m_stack > 0)
         {
             ItemDrop.ItemData free = max > 1 ? FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel) : null;
-            Vector2i cell = FindEmptySlot(TopFirst(item));
             if (free != null)
             {
                 item.m_stack -= MoveInto(free, item.m_stack);
+                continue;
             }
-            else if (cell.x < 0)
+            Vector2i cell = FindEmptySlot(TopFirst(item));
+            if (cell.x < 0)
             {
                 break;
             }
-            else if (item.m_stack <= max)
+            if (item.m_stack <= max)
             {
                 item.m_gridPos = cell;
                 m_inventory.Add(item);
