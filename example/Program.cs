@@ -143,8 +143,10 @@ namespace Valheim.ItemInfiniteStack.Example
                     TextInput.s_visible = OnOff(a[1]);
                     break;
                 case "set":
-                    PropertyInfo setting = typeof(PluginConfig).GetProperty(a[1], BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-                    ConfigEntryBase entry = setting?.GetValue(null) as ConfigEntryBase ?? throw new ArgumentException($"no setting '{a[1]}'");
+                    ConfigEntryBase entry = typeof(PluginConfig).GetProperties(BindingFlags.Public | BindingFlags.Static)
+                        .Select(p => p.GetValue(null) as ConfigEntryBase)
+                        .FirstOrDefault(e => string.Equals(e?.Key, a[1], StringComparison.OrdinalIgnoreCase))
+                        ?? throw new ArgumentException($"no setting '{a[1]}'");
                     entry.SetSerializedValue(string.Join(" ", a.Skip(2)));
                     Console.WriteLine($"{entry.Key} = {entry.GetSerializedValue()}");
                     break;
