@@ -182,11 +182,14 @@ public class Inventory
         return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     }
 
+    public Action m_onChanged;
+
     /// <summary>
-    /// Tells that the contents changed; nothing listens in this stand-in.
+    /// Tells the m_onChanged listener that the contents changed.
     /// </summary>
     public void Changed()
     {
+        m_onChanged?.Invoke();
     }
 
     public void Changed(bool success, bool cheated) => Changed();

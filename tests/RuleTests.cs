@@ -136,6 +136,21 @@ namespace Valheim.ItemInfiniteStack.Tests
             Assert.Equal(new[] { 100, 80 }, host.Inv.m_inventory.Select(i => i.m_stack));
         }
 
+        [Fact]
+        public void ConsolidationThatOnlyMovesPartOfAStackReportsTheChange()
+        {
+            using Host host = new("[2 - Stack Settings]\nInfiniteStackLimit = 50\n");
+            host.Define("Wood", ItemType.Material, 50);
+            host.Start();
+            host.Put("Wood", 45, 0, 0);
+            host.Put("Wood", 10, 1, 0);
+            int changes = 0;
+            host.Inv.m_onChanged = () => changes++;
+            Assert.Equal(1, InventoryConsolidator.Consolidate(host.Inv));
+            Assert.Equal(new[] { 50, 5 }, host.Inv.m_inventory.Select(i => i.m_stack));
+            Assert.True(changes > 0);
+        }
+
         [Theory]
         [InlineData(true, "Wood", 1, false)]
         [InlineData(false, "Wood", 1, true)]

@@ -65,6 +65,8 @@ namespace Valheim.ItemInfiniteStack.Core
 
                         if (item.m_stack <= 0)
                             itemsToRemove.Add(item);
+                        else
+                            mergeRegistry[key] = item; // The filled target gives way to the remainder.
                     }
                     else
                     {
@@ -76,7 +78,7 @@ namespace Valheim.ItemInfiniteStack.Core
 
             // Removal waits until after the loop because removing entries during the indexed walk
             // would shift the positions of later items.
-            if (itemsToRemove.Count > 0)
+            if (mergeCount > 0)
             {
                 foreach (ItemDrop.ItemData rm in itemsToRemove)
                     inventory.m_inventory.Remove(rm);

@@ -53,9 +53,8 @@ namespace Valheim.ItemInfiniteStack.Patches
             foreach (var existingItem in __instance.m_inventory)
             {
                 if (existingItem?.m_shared == null) continue;
-                // Matching here uses only the name and the world level; quality is not compared,
-                // unlike in FindFreeStackItem.
-                if (existingItem.m_shared.m_name == item.m_shared.m_name && Mathf.Approximately(existingItem.m_worldLevel, item.m_worldLevel))
+                // Matching uses the name, quality and world level, as FindFreeStackItem does.
+                if (existingItem.m_shared.m_name == item.m_shared.m_name && existingItem.m_quality == item.m_quality && Mathf.Approximately(existingItem.m_worldLevel, item.m_worldLevel))
                 {
                     // Each matching stack is brought to the current limit first, so items stored
                     // before a config change count with the new cap.
