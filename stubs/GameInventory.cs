@@ -18,6 +18,7 @@ public class Inventory
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new();
+    public Action m_onChanged;
 
     public Inventory(string name, int width, int height)
     {
@@ -181,8 +182,6 @@ public class Inventory
     {
         return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     }
-
-    public Action m_onChanged;
 
     /// <summary>
     /// Tells the m_onChanged listener that the contents changed.
