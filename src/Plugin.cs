@@ -19,7 +19,7 @@ namespace Valheim.ItemInfiniteStack
     /// BepInEx plugin entry point. Registers the configuration, attaches Harmony patches,
     /// and manages plugin lifecycle.
     /// </summary>
-    [BepInPlugin("calreto.ItemInfiniteStack", "Valheim.ItemInfiniteStack", "1.0.2")]
+    [BepInPlugin(ModGuid, ModName, ModVersion)]
     public class Plugin : BaseUnityPlugin
     {
         public const string ModGuid = "calreto.ItemInfiniteStack";
