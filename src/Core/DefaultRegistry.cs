@@ -46,7 +46,7 @@ namespace Valheim.ItemInfiniteStack.Core
             if (string.IsNullOrEmpty(cleanPrefab) && string.IsNullOrEmpty(sharedName)) return;
 
             // Do not cache if already massively stacked by another mod
-            if (maxStackSize >= 999999999 || maxStackSize >= 1000 || (PluginConfig.InfiniteStackLimit != null && maxStackSize >= PluginConfig.InfiniteStackLimit.Value && maxStackSize > 100))
+            if (maxStackSize >= StackManager.SafeMaxStackLimit || maxStackSize >= 1000 || (PluginConfig.InfiniteStackLimit != null && maxStackSize >= PluginConfig.InfiniteStackLimit.Value && maxStackSize > 100))
                 return;
 
             lock (_lock)

@@ -120,7 +120,7 @@ namespace Valheim.ItemInfiniteStack.Patches
 
             // The sum is clamped before narrowing to int, so three stacks with 500000000 room each
             // report 999999999 instead of wrapping negative.
-            __result = (int)Math.Min(freeSpace, 999999999L);
+            __result = (int)Math.Min(freeSpace, StackManager.SafeMaxStackLimit);
             return false;
         }
 
