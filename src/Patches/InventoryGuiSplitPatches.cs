@@ -89,7 +89,7 @@ namespace Valheim.ItemInfiniteStack.Patches
             {
                 // Rounds half up, so a maximum of 7 gives 4. It is based on maxValue alone, not on
                 // the midpoint between minValue and maxValue.
-                __instance.m_splitDialog.SliderValue = (float)Mathf.CeilToInt(slider.maxValue / 2f);
+                __instance.m_splitDialog.SliderValue = Mathf.CeilToInt(slider.maxValue / 2f);
                 return;
             }
         }
