@@ -65,7 +65,7 @@ namespace Valheim.ItemInfiniteStack.UI
                 // If remainder is 0 or number is large (>= 100), use integer representation to prevent ambiguity (e.g. 1000 vs 1.0k)
                 if (value % 1000 == 0 || v >= 100.0f)
                 {
-                    return $"{Mathf_Floor(v)}k";
+                    return $"{TruncateToInt(v)}k";
                 }
                 // The "0.#" format keeps at most one decimal, rounds the rest and uses the current
                 // culture's decimal separator.
@@ -77,7 +77,7 @@ namespace Valheim.ItemInfiniteStack.UI
                 float v = value / 1000000.0f;
                 if (value % 1000000 == 0 || v >= 100.0f)
                 {
-                    return $"{Mathf_Floor(v)}M";
+                    return $"{TruncateToInt(v)}M";
                 }
                 return $"{v:0.#}M";
             }
@@ -89,7 +89,7 @@ namespace Valheim.ItemInfiniteStack.UI
         }
 
         // Truncates a float to its integer part.
-        private static int Mathf_Floor(float val) => (int)val;
+        private static int TruncateToInt(float val) => (int)val;
 
         /// <summary>
         /// Updates the element's amount text directly using the modified m_maxStackSize.
