@@ -13,7 +13,7 @@ namespace Valheim.ItemInfiniteStack.Core
 {
     /// <summary>
     /// Registry to cache original vanilla stack size, weight, and properties before mod modifications.
-    /// Uses CleanedPrefabName as the primary key for perfect prefab uniqueness.
+    /// Uses the cleaned prefab name as the primary key for perfect prefab uniqueness.
     /// </summary>
     public static class DefaultRegistry
     {
@@ -51,7 +51,7 @@ namespace Valheim.ItemInfiniteStack.Core
 
             lock (_lock)
             {
-                // Register using CleanPrefabName as primary key
+                // Register using the cleaned prefab name as primary key
                 if (!string.IsNullOrEmpty(cleanPrefab))
                 {
                     // The ContainsKey guards keep the first registration. Repeated calls from

@@ -26,7 +26,7 @@ namespace Valheim.ItemInfiniteStack.Core
         {
             if (shared == null) return false;
 
-            // Use CleanedPrefabName if provided by patches, otherwise clean the name
+            // Clean the name, whether or not the caller already did
             string cleanedPrefab = DefaultRegistry.CleanPrefabName(prefabName);
             // The cleaned prefab name keys the registry, and items without one fall back to their
             // shared name.

@@ -158,7 +158,7 @@ namespace Valheim.ItemInfiniteStack.Patches
         }
 
         /// <summary>
-        /// Unified prefix for AddItem (index-based placement).
+        /// Unified prefix for AddItem (placement in any free space).
         /// </summary>
         [HarmonyPatch(nameof(Inventory.AddItem), new[] { typeof(ItemDrop.ItemData) })]
         [HarmonyPrefix]
